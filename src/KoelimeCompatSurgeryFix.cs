@@ -34,14 +34,14 @@ public static class SurgeryRecipeUtility
         var baseDef = DefDatabase<ThingDef>.GetNamedSilentFail("Alien_Koelime");
         // Matches the first def in database order that has either name, so it can be the same def
         // as baseDef. Setting the flag twice on the same def is harmless.
-        var laceDef = DefDatabase<ThingDef>.AllDefs.FirstOrDefault(def => def.defName == "KoelimeBase" || def.defName == "Alien_Koelime");
+        var raceDef = DefDatabase<ThingDef>.AllDefs.FirstOrDefault(def => def.defName == "KoelimeBase" || def.defName == "Alien_Koelime");
 
         SetHumanRecipeImport(baseDef, true);
-        SetHumanRecipeImport(laceDef, true);
+        SetHumanRecipeImport(raceDef, true);
 
-        if (laceDef != null)
+        if (raceDef != null)
         {
-            EnsureRecipes(laceDef);
+            EnsureRecipes(raceDef);
         }
     }
 

@@ -43,8 +43,7 @@ public static class BlessingCleanupUtility
         {
             RemoveIfDisallowed(target, blessingDef);
 
-            var carrySubject = target.carryTracker?.CarriedThing;
-            if (carrySubject is Pawn carriedPawn)
+            if (target.carryTracker?.CarriedThing is Pawn carriedPawn)
             {
                 RemoveIfDisallowed(carriedPawn, blessingDef);
             }
